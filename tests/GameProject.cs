@@ -26,7 +26,19 @@ namespace Stingray.Module.Wwise.Tests
 			Module = Host.Construct<WwiseModule>();
 		}
 
+		/// <summary>
+		/// A game project on which File/New Wwise Project has made demo_wwise/demo_wwise.wproj beside it.
+		/// </summary>
+		public static GameProject WithWwiseProject(string answers = "")
+		{
+			var game = new GameProject("boot_script = \"boot\"\r\n", "ok\n" + answers);
+			game.Host.HostService.RunMenuItem("File/New Wwise Project");
+			return game;
+		}
+
 		public string Folder { get; }
+
+		public string WprojPath => Path.Combine(Folder + "_wwise", "demo_wwise.wproj");
 
 		public StandInHost Host { get; }
 

@@ -14,34 +14,22 @@ namespace Stingray.Module.Wwise.Tests
 		private const string NewWwiseProject = "File/New Wwise Project";
 		private const string UpdateSettings = "File/Settings/Update Wwise Project Settings";
 
-		private static GameProject GameWithWwiseProject()
-		{
-			var game = new GameProject("boot_script = \"boot\"\r\n", "ok\nok\nok\n");
-			game.Host.HostService.RunMenuItem(NewWwiseProject);
-			return game;
-		}
-
-		private static string WprojPath(GameProject game)
-		{
-			return Path.Combine(game.Folder + "_wwise", "demo_wwise.wproj");
-		}
-
 		private static XElement Property(GameProject game, string name)
 		{
-			return XDocument.Load(WprojPath(game)).Descendants("Property").Single(property => (string)property.Attribute("Name") == name);
+			return XDocument.Load(game.WprojPath).Descendants("Property").Single(property => (string)property.Attribute("Name") == name);
 		}
 
 		private static void SetJsonFlag(GameProject game)
 		{
-			var document = XDocument.Load(WprojPath(game));
+			var document = XDocument.Load(game.WprojPath);
 			document.Descendants("Property").Single(property => (string)property.Attribute("Name") == "GenerateSoundBankJSON").SetAttributeValue("Value", "True");
-			document.Save(WprojPath(game));
+			document.Save(game.WprojPath);
 		}
 
 		[Fact]
 		public void NewWwiseProjectCopiesTheTemplateBesideTheGameAndConfiguresIt()
 		{
-			using var game = GameWithWwiseProject();
+			using var game = GameProject.WithWwiseProject();
 
 			Assert.Equal("Wwise Project successfully created.", game.Host.HostService.Dialogs.Single());
 			Assert.Equal("False", (string)Property(game, "GenerateSoundBankJSON").Attribute("Value"));
@@ -56,14 +44,14 @@ namespace Stingray.Module.Wwise.Tests
 			Assert.True(wwise["enabled"].ToBool());
 			Assert.Equal("content/audio", wwise["data_dir"].AsString());
 			var project = new Project(game.Folder);
-			Assert.Equal(WprojPath(game), Path.Combine(project.GetSettingFileSystemPath("", "libraries", "wwise", "root_folder"),
+			Assert.Equal(game.WprojPath, Path.Combine(project.GetSettingFileSystemPath("", "libraries", "wwise", "root_folder"),
 				project.GetProjectSettings("libraries", "wwise", "project_file").AsString()));
 		}
 
 		[Fact]
 		public void NewWwiseProjectRefusesAnExistingProjectWwiseSettingsOrNoGameProject()
 		{
-			using var game = GameWithWwiseProject();
+			using var game = GameProject.WithWwiseProject();
 			game.Host.HostService.RunMenuItem(NewWwiseProject);
 			Assert.Equal("No Wwise Project created because it already exists.", game.Host.HostService.Dialogs.Last());
 
@@ -81,7 +69,7 @@ namespace Stingray.Module.Wwise.Tests
 		[Fact]
 		public void UpdateWwiseProjectSettingsRewritesTheWprojThroughTheMenuAndThePublicCall()
 		{
-			using var game = GameWithWwiseProject();
+			using var game = GameProject.WithWwiseProject();
 			SetJsonFlag(game);
 			game.Host.HostService.RunMenuItem(UpdateSettings);
 			Assert.Equal("Wwise Project settings updated.", game.Host.HostService.Dialogs.Last());
@@ -91,7 +79,7 @@ namespace Stingray.Module.Wwise.Tests
 			Assert.True(game.Module.UpdateWwiseProjectSettings());
 			Assert.Equal("False", (string)Property(game, "GenerateSoundBankJSON").Attribute("Value"));
 
-			File.Delete(WprojPath(game));
+			File.Delete(game.WprojPath);
 			game.Host.HostService.RunMenuItem(UpdateSettings);
 			Assert.Equal("Failed to update Wwise Project settings. See log for details.", game.Host.HostService.Dialogs.Last());
 			Assert.False(game.Module.UpdateWwiseProjectSettings());
@@ -100,7 +88,7 @@ namespace Stingray.Module.Wwise.Tests
 		[Fact]
 		public void LoadRepairsAnOutOfDateWproj()
 		{
-			using var game = GameWithWwiseProject();
+			using var game = GameProject.WithWwiseProject();
 			SetJsonFlag(game);
 
 			var host = new StandInHost(game.Folder, new StringReader(""));
