@@ -38,7 +38,6 @@ namespace Stingray.Foundation.Application
 
 	public enum LogMessageType
 	{
-		Info,
 		Warning,
 		Error
 	}
@@ -104,7 +103,7 @@ namespace Stingray.Foundation.Application
 	{
 		public static string GetWithSystemSlashes(string path)
 		{
-			return path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+			return path?.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
 		}
 
 		/// <summary>

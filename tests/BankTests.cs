@@ -51,6 +51,14 @@ namespace Stingray.Module.Wwise.Tests
 			Assert.Equal(expected, Updates(game) >= updates + 2);
 		}
 
+		private static void DeliverFinished(GameProject game, string bank_resource_name, string event_name)
+		{
+			var message = new Dictionary<string, object> { { "type", "wwise_event_finished" }, { "bank_resource_name", bank_resource_name } };
+			if (event_name != null)
+				message["event_name"] = event_name;
+			game.Host.EngineService.DeliverEngineMessage(message);
+		}
+
 		[Fact]
 		public void TheSelectorLoadsABankThatStaysTheManagedAsset()
 		{
@@ -113,22 +121,13 @@ namespace Stingray.Module.Wwise.Tests
 			Preview(game, "WwiseEnginePlayEvent", bank, bank.Events[0]);
 			Preview(game, "WwiseEnginePlayEvent", bank, bank.Events[1]);
 
-			game.Host.EngineService.DeliverEngineMessage(new Dictionary<string, object>
-			{
-				{ "type", "wwise_event_finished" }, { "bank_resource_name", "content/audio/Init" }, { "event_name", "Play_Music" }
-			});
+			DeliverFinished(game, "content/audio/Init", "Play_Music");
 			Assert.False(bank.Events[0].IsPlaying);
 			Assert.True(bank.Events[1].IsPlaying);
 			AssertUpdates(game, true);
 
-			game.Host.EngineService.DeliverEngineMessage(new Dictionary<string, object>
-			{
-				{ "type", "wwise_event_finished" }, { "bank_resource_name", "content/audio/Init" }
-			});
-			game.Host.EngineService.DeliverEngineMessage(new Dictionary<string, object>
-			{
-				{ "type", "wwise_event_finished" }, { "bank_resource_name", "content/audio/Other" }, { "event_name", "Play_Music" }
-			});
+			DeliverFinished(game, "content/audio/Init", null);
+			DeliverFinished(game, "content/audio/Other", "Play_Music");
 			Assert.Equal(new[] { "Malformed Event Preview finished message.", "Unable to find bank asset content/audio/Other." },
 				game.Host.LogService.Messages);
 			Assert.True(bank.Events[1].IsPlaying);
