@@ -130,7 +130,7 @@ namespace Stingray.Foundation.Wwise
 		/// </summary>
 		public static WwiseBank Load(Project.Project project, string path)
 		{
-			var metadata = SJSON.Parse(File.ReadAllText(path));
+			Dictionary<string, object> metadata = SJSON.Load(path);
 			var events = metadata.TryGetValue("events", out object value) && value is Dictionary<string, object> members
 				? members.Keys
 				: Enumerable.Empty<string>();

@@ -229,7 +229,7 @@ namespace Stingray.Foundation.Unit
 			return folders
 				.Select(folder => Path.Combine(folder, resource_name + ".unit"))
 				.Where(File.Exists)
-				.Select(path => new UnitResource(SJSON.Parse(File.ReadAllText(path))))
+				.Select(path => new UnitResource(SJSON.Load(path)))
 				.FirstOrDefault()
 				.ToOption();
 		}

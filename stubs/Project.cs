@@ -20,7 +20,7 @@ namespace Stingray.Foundation.Project
 			ProjectFileDirectory = SourceDirectory;
 			Name = Path.GetFileName(SourceDirectory);
 			_settings_path = Path.Combine(SourceDirectory, "project_settings.json");
-			_settings = File.Exists(_settings_path) ? SJSON.Parse(File.ReadAllText(_settings_path)) : new Dictionary<string, object>();
+			_settings = File.Exists(_settings_path) ? SJSON.Load(_settings_path) : new Dictionary<string, object>();
 		}
 
 		public string Name { get; }
