@@ -7,8 +7,7 @@ using Stingray.Module.Wwise;
 
 var host = new StandInHost(args.Length > 0 && args[0] != "-" ? args[0] : null, Console.In);
 var module = host.Construct<WwiseModule>();
-if (host.ProjectService.CurrentProject.IsSome)
-	module.Load(host.ProjectService);
+module.Load(host.ProjectService);
 foreach (string action in args.Skip(1))
 {
 	if (host.HostService.MenuActions.Any(menu_action => menu_action.Path == action))

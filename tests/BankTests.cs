@@ -105,6 +105,10 @@ namespace Stingray.Module.Wwise.Tests
 			Assert.True(bank.Events[0].IsPlaying);
 			AssertUpdates(game, true);
 
+			// Stopping an event that is not playing leaves the playing one updated.
+			Preview(game, "WwiseEngineStopEvent", bank, bank.Events[1]);
+			AssertUpdates(game, true);
+
 			Preview(game, "WwiseEngineStopEvent", bank, bank.Events[0]);
 			Assert.Contains("LevelEditing:stop_wwise_event(LevelEditing.world, \"content/audio/Init\", \"Play_Music\")", Commands(game));
 			Assert.False(bank.Events[0].IsPlaying);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Stingray.Foundation.Engine;
+using Stingray.Foundation.Host;
 using Stingray.Foundation.Wwise;
 using Xunit;
 
@@ -29,6 +30,10 @@ namespace Stingray.Module.Wwise.Tests
 			Assert.IsType<WwiseBank>(game.Host.AssetService.GetManagedAsset("content/audio/Init.wwise_bank_metadata").Value);
 			game.Host.AssetService.OpenAsset("content/audio/Init.wwise_bank_metadata");
 			Assert.Single(game.Host.HostService.Dialogs);
+
+			// With no game project open, Load skips the project's setup.
+			var no_project = new StandInHost(null, new StringReader(""));
+			no_project.Construct<WwiseModule>().Load(no_project.ProjectService);
 		}
 
 		private static string Names(GameProject game, string type)

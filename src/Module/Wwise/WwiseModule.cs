@@ -89,6 +89,7 @@ namespace Stingray.Module.Wwise
 			if (project_service == null)
 				throw new ArgumentNullException(nameof(project_service));
 
+			_asset_service = asset_service;
 			_content_database_service = content_database_service;
 			_data_locator_service = data_locator_service;
 			_engine_service = engine_service;
@@ -130,9 +131,10 @@ namespace Stingray.Module.Wwise
 			// Handlers are attached here and detached in Unload, so the two must stay paired.
 			_engine_viewport_service.DragStarted += HandleEngineViewportDragStarted;
 			_project_service.EntriesRemoved += HandleAssetsRemoved;
-			// This dereferences the current project without checking IsNone, unlike
-			// HandleProjectChanged on the next line.
-			EnsureWwiseIsEnabledForGame(project_service.CurrentProject.Value);
+			// With no game project open there is nothing to enable, as in HandleProjectChanged on
+			// the next line.
+			if (project_service.CurrentProject.IsSome)
+				EnsureWwiseIsEnabledForGame(project_service.CurrentProject.Value);
 			HandleProjectChanged(project_service.CurrentProject);
 		}
 
@@ -147,11 +149,15 @@ namespace Stingray.Module.Wwise
 		}
 
 		/// <summary>
-		/// Closes the Wwise Authoring Tool if this module started it.
+		/// Closes the Wwise Authoring Tool if this module started it, and detaches this module and its preview
+		/// from the host's services.
 		/// </summary>
 		public void Dispose()
 		{
 			CloseTool();
+			_asset_service.ReleaseAssets -= HandleReleaseAssets;
+			_asset_service.ReacquireAssets -= HandleReacquireAssets;
+			_wwise_preview.Dispose();
 		}
 
 		#region Wwise project metadata accessors
@@ -957,6 +963,7 @@ namespace Stingray.Module.Wwise
 		/// </summary>
 		private const string WwiseEditingConfigurationName = "WwiseEditingConfiguration";
 
+		[NotNull] private readonly AssetService _asset_service;
 		[NotNull] private readonly ContentDatabaseService _content_database_service;
 		[NotNull] private readonly DataLocatorService _data_locator_service;
 		[NotNull] private readonly EngineService _engine_service;

@@ -51,18 +51,21 @@ namespace Stingray.Module.Wwise
 
         /// <summary>
         /// This must run before any event plays. Without it no "wwise_event_finished" messages
-        /// arrive, so the count only drops through explicit stops.
+        /// arrive, so the count only drops through explicit stops. The previous project's handler is
+        /// removed first, so each message is handled once.
         /// </summary>
         public void HandleProjectChanged()
         {
+            _engine_service.RemoveEditorEngineMessageHandler(_event_finished_handler);
             _event_finished_handler = _engine_service.AddEditorEngineMessageHandler("wwise_event_finished", HandleEventFinished);
         }
 
         public void WwiseEngineStopEvent(WwiseBank bank, WwiseEvent @event)
         {
             // The guard keeps the counter from going below zero when a stop comes in after the
-            // event already finished or after a stop-all.
-            if (_num_playing_events > 0)
+            // event already finished or after a stop-all, and from counting an event that is not
+            // playing.
+            if (_num_playing_events > 0 && @event.IsPlaying)
             {
                 string bank_resource_name = bank.Name;
                 string event_name = @event.Name;
@@ -73,8 +76,8 @@ namespace Stingray.Module.Wwise
                 @event.IsPlaying = false;
                 _num_playing_events--;
             }
-            // This runs even when nothing was stopped, so a stray stop also halts the refresh
-            // timer.
+            // This runs even when nothing was stopped, so a stray stop with nothing counted also
+            // halts the refresh timer.
             if (_num_playing_events == 0)
             {
                 DisableWwiseEngineUpdate();
