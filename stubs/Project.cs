@@ -155,6 +155,9 @@ namespace Stingray.Foundation.Project
 		/// </summary>
 		public void ChangeOnDisk(Action change)
 		{
+			// A restart makes the watcher watch each folder there is now, also those made since it started.
+			_watcher.EnableRaisingEvents = false;
+			_watcher.EnableRaisingEvents = true;
 			lock (_removals_lock)
 			{
 				int reported = _removals_reported;
