@@ -573,14 +573,14 @@ namespace Stingray.Module.Wwise
 				return;
 			}
 
-			string messsage;
+			string message;
 			if (WwiseProjectEditingUtil.ConfigureWwiseProject(_project_service.CurrentProject.Value))
 			{
-				messsage = "Wwise Project settings updated.";
+				message = "Wwise Project settings updated.";
 			}
 			else
 			{
-				messsage = "Failed to update Wwise Project settings. See log for details.";
+				message = "Failed to update Wwise Project settings. See log for details.";
 			}
 
 			var buttons = new Dictionary<string, object>
@@ -589,7 +589,7 @@ namespace Stingray.Module.Wwise
 				{"style", "information"}
 			};
 
-			_host_service.OpenMessageBoxDialog("Open Wwise Bank", messsage, buttons, (accepted, value) => { },
+			_host_service.OpenMessageBoxDialog("Open Wwise Bank", message, buttons, (accepted, value) => { },
 				new Size(320, 240));
 		}
 
