@@ -209,11 +209,6 @@ namespace Stingray.Json
 			return value._value as Dictionary<string, object>;
 		}
 
-		public static explicit operator ConfigValue(Dictionary<string, object> value)
-		{
-			return new ConfigValue(value);
-		}
-
 		private readonly object _value;
 	}
 

@@ -101,7 +101,7 @@ namespace Stingray.Module.Wwise
 
 			// Registration happens before menus and providers so the instance is reachable from
 			// the UI once they can call into it.
-			marshalling_service.RegisterInstance((ObservableObject)this);
+			marshalling_service.RegisterInstance(this);
 
 			RegisterMenu(host_service);
 			element_service.RegisterElementNameProvider("wwise_event", "Wwise Events", EventNames);
@@ -697,9 +697,7 @@ namespace Stingray.Module.Wwise
 		private static ConfigValue GetWwiseEngineSettings(string game_project_directory)
 		{
 			var game_project_settings = SJSON.Load(Path.Combine(game_project_directory, "settings.ini"));
-			var wwise_settings = game_project_settings["wwise"];
-
-			return wwise_settings;
+			return game_project_settings["wwise"];
 		}
 
 		/// <summary>
@@ -950,7 +948,7 @@ namespace Stingray.Module.Wwise
 			private readonly string _event_name;
 
 			private readonly string _bank_resource_name;
-		};
+		}
 
 
 		/// <summary>

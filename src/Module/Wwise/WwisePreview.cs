@@ -70,7 +70,7 @@ namespace Stingray.Module.Wwise
                 string bank_resource_name = bank.Name;
                 string event_name = @event.Name;
                 VerifyEventPreviewNames(bank_resource_name, event_name);
-                _engine_service.SendToEditors($"{"LevelEditing:stop_wwise_event(LevelEditing.world, {0}, {1})"}",
+                _engine_service.SendToEditors("LevelEditing:stop_wwise_event(LevelEditing.world, {0}, {1})",
                     bank_resource_name.ToSyntax(),
                     event_name.ToSyntax());
                 @event.IsPlaying = false;
@@ -89,7 +89,7 @@ namespace Stingray.Module.Wwise
             string bank_resource_name = bank.Name;
             string event_name = @event.Name;
             VerifyEventPreviewNames(bank_resource_name, event_name);
-            _engine_service.SendToEditors($"{"LevelEditing:play_wwise_event(LevelEditing.world, {0}, {1})"}",
+            _engine_service.SendToEditors("LevelEditing:play_wwise_event(LevelEditing.world, {0}, {1})",
                     bank_resource_name.ToSyntax(),
                     event_name.ToSyntax());
             @event.IsPlaying = true;

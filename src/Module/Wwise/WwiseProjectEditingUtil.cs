@@ -24,8 +24,7 @@ namespace Stingray.Module.Wwise
         [NotNull]
         public static string GetGameProjectWwiseDir(string game_project_directory)
         {
-            Dictionary<string, object> dir_settings = SJSON.Load(Path.Combine(game_project_directory, "settings.ini"));
-            ConfigValue wwise_settings = ((ConfigValue)dir_settings)["wwise"];
+            ConfigValue wwise_settings = SJSON.Load(Path.Combine(game_project_directory, "settings.ini"))["wwise"];
             string wwise_relative_path = @"content\audio";
             if (wwise_settings.Exists)
             {
@@ -49,7 +48,7 @@ namespace Stingray.Module.Wwise
 
         }
 
-        public static string WwiseProjectDirectory([NotNull] Foundation.Project.Project game_project)
+        public static string WwiseProjectDirectory([NotNull] Project game_project)
         {
             return Path.GetDirectoryName(WwiseProjectFilepath(game_project));
         }
@@ -58,7 +57,7 @@ namespace Stingray.Module.Wwise
         /// Returns null when either setting is missing. Callers pass that null on into path and XML
         /// loading.
         /// </summary>
-        public static string WwiseProjectFilepath(Foundation.Project.Project game_project)
+        public static string WwiseProjectFilepath(Project game_project)
         {
             var wwise_project_filename = game_project.GetProjectSettings("libraries", "wwise", "project_file").AsString();
             var wwise_project_root_folder = game_project.GetSettingFileSystemPath("", "libraries", "wwise", "root_folder");
@@ -73,7 +72,7 @@ namespace Stingray.Module.Wwise
         /// Returns true only when every expected property matches and the pre/post command
         /// descriptions and lines equal what ConfigureWwiseProject would write.
         /// </summary>
-        public static bool IsWwiseProjectConfigValid(LogService log_service, [NotNull] Foundation.Project.Project project)
+        public static bool IsWwiseProjectConfigValid(LogService log_service, [NotNull] Project project)
         {
             XDocument doc = GetWwiseProjectDocument(WwiseProjectFilepath(project));
             if (doc == null)
@@ -123,7 +122,7 @@ namespace Stingray.Module.Wwise
             return true;
         }
 
-        public static bool ConfigureWwiseProject(Foundation.Project.Project project)
+        public static bool ConfigureWwiseProject(Project project)
         {
             string wwise_project_filepath = WwiseProjectFilepath(project);
             XDocument doc = GetWwiseProjectDocument(wwise_project_filepath);
@@ -176,14 +175,14 @@ namespace Stingray.Module.Wwise
 
         }
 
-        private static string GetExportPathRelativeToWwiseProject(Foundation.Project.Project project)
+        private static string GetExportPathRelativeToWwiseProject(Project project)
         {
             string game_project_path = GetGamePathRelativeToWwisePath(project);
             string wwise_project_relative_path = GetGameProjectWwiseDir(project.SourceDirectory);
             return Path.Combine(game_project_path, wwise_project_relative_path);
         }
 
-        private static string GetBankExportCommand(Foundation.Project.Project project)
+        private static string GetBankExportCommand(Project project)
         {
             string game_project_path = GetGamePathRelativeToWwisePath(project);
             string wwise_project_relative_path = GetGameProjectWwiseDir(project.SourceDirectory);
@@ -192,7 +191,7 @@ namespace Stingray.Module.Wwise
 ""$(WwiseExePath)\..\..\..\..\..\tools\wwise_exporter.exe"" $(Platform) ""$(SoundBankPath)"" ""{game_project_path}"" ""{wwise_project_relative_path}"" ""$(SoundBankListAsTextFile)""";
         }
 
-        private static string GetExportGlobalStartCommand(Foundation.Project.Project project)
+        private static string GetExportGlobalStartCommand(Project project)
         {
             string temp_path = GetExportPathRelativeToWwiseProject(project);
 
@@ -201,7 +200,7 @@ namespace Stingray.Module.Wwise
             return $"cmd /c (if not exist \"{temp_path}\\\" mkdir \"{temp_path}\") & cd /d {temp_path} && echo .>wwise_exporter_temp.txt";
         }
 
-        private static string GetExportGlobalStopCommand(Foundation.Project.Project project)
+        private static string GetExportGlobalStopCommand(Project project)
         {
             string temp_path = GetExportPathRelativeToWwiseProject(project);
 
@@ -225,12 +224,11 @@ namespace Stingray.Module.Wwise
             }
             else
             {
-                XElement newElement = new XElement("Value", value);
-                element.AddFirst(newElement);
+                element.AddFirst(new XElement("Value", value));
             }
         }
 
-        private static string GetGamePathRelativeToWwisePath(Foundation.Project.Project project)
+        private static string GetGamePathRelativeToWwisePath(Project project)
         {
             var game_project_path = project.SourceDirectory;
             var path_to_project = PathUtils.MakeRelative(Path.GetDirectoryName(WwiseProjectFilepath(project)), game_project_path);
@@ -238,7 +236,7 @@ namespace Stingray.Module.Wwise
             // on another drive. Only real relative paths are anchored to $(WwiseProjectPath).
             if (path_to_project != game_project_path)
             {
-                path_to_project = Path.Combine("$(WwiseProjectPath)", path_to_project); ;
+                path_to_project = Path.Combine("$(WwiseProjectPath)", path_to_project);
             }
             return path_to_project;
         }
@@ -271,7 +269,7 @@ namespace Stingray.Module.Wwise
 
         static bool CheckWwiseProjectProperty(IEnumerable<XElement> property_list, string property_name, string value)
         {
-            var property = property_list.GetSingleOrDefault(p => ((string)p.Attribute("Name").Value) == property_name);
+            var property = property_list.GetSingleOrDefault(p => p.Attribute("Name").Value == property_name);
             if (property == null)
             {
                 return false;
@@ -290,7 +288,7 @@ namespace Stingray.Module.Wwise
 
         static void SetWwiseProjectProperty(XDocument doc, IEnumerable<XElement> property_list, string property_name, string value)
         {
-            var property = property_list.GetSingleOrDefault(p => ((string)p.Attribute("Name").Value) == property_name);
+            var property = property_list.GetSingleOrDefault(p => p.Attribute("Name").Value == property_name);
             if (property == null)
             {
                 // create property
