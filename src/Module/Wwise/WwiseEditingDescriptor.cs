@@ -1,5 +1,6 @@
 using System;
 using Stingray.Foundation.Application;
+using Stingray.Foundation.Asset;
 using Stingray.Foundation.Engine;
 using Stingray.Foundation.ObjectEditing;
 using Stingray.Foundation.Wwise;
@@ -28,7 +29,7 @@ namespace Stingray.Module.Wwise
 
 		public override string GetDisplayName(object edited_object)
 		{
-			return GetEditedModelContext(edited_object).To<Foundation.Asset.IAsset>().FileDescriptor.Name;
+			return GetEditedModelContext(edited_object).To<IAsset>().FileDescriptor.Name;
 		}
 
 		/// <summary>
